@@ -88,6 +88,7 @@ public class InputManager3 : MonoBehaviour {
             TransmissionInput = 0;
             transmissionGui.GetComponent<Image>().sprite = transmissionPic[0];
         } else {
+            transmissionGui.SetActive(false);
         }
     }
 

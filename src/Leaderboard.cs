@@ -155,5 +155,17 @@ public class Leaderboard : MonoBehaviour {
     }
 
     private void ClearGUI() {
+        if (positionText) {
+            positionText.text = string.Empty;
+        }
+        if (lapsText) {
+            lapsText.text = string.Empty;
+        }
+        if (gapTimeText) {
+            gapTimeText.text = string.Empty;
+        }
+        if (wrongWayIndicator) {
+            wrongWayIndicator.SetActive(false);
+        }
     }
 }

@@ -1,0 +1,6 @@
+public static class AvailableColors
+{
+    public enum ColorState
+    {
+    }
+}

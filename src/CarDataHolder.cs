@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public class CarDataHolder : MonoBehaviour
+{
+    public string carName;
+    public int ID;
+}

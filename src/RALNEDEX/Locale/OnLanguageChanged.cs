@@ -1,0 +1,6 @@
+using UnityEngine;
+
+namespace RALNEDEX.Locale
+{
+    public delegate void OnLanguageChanged(SystemLanguage language);
+}
