@@ -3,7 +3,8 @@ using UnityEngine;
 
 /// <summary>
 /// A car's progress along the waypoints while enabled. Waypoint 0 is the start: passing the last
-/// waypoint completes a lap.
+/// waypoint completes a lap. Unless the user controls the car, it also drives it toward the waypoint
+/// it heads for.
 /// </summary>
 public class EVPSmartAICarController : MonoBehaviour
 {
@@ -15,6 +16,14 @@ public class EVPSmartAICarController : MonoBehaviour
     public float accelerationMod = 1f;
     [Range(0, 1)]
     public float brakeMod = 1f;
+
+    [Space]
+    public float steerAngle = 30f;
+    /// <summary>
+    /// A turn this sharp at the waypoint ahead is braked for, when it is close and the car is fast.
+    /// </summary>
+    public float sharpTurnAngle = 60f;
+    public float turnSpeed = 12f;
 
     [HideInInspector]
     public VehicleController controller;
@@ -67,6 +76,32 @@ public class EVPSmartAICarController : MonoBehaviour
 
         totalDistancePassed = lap * LapLength() + DistanceInLap();
         maxDistancePassed = Mathf.Max(maxDistancePassed, totalDistancePassed);
+
+        if (!controlledByUser)
+        {
+            Drive();
+        }
+    }
+
+    void Drive()
+    {
+        var points = waypointsContainer.waypoints;
+        Vector3 target = points[currentWaypoint].position;
+        Vector3 next = points[(currentWaypoint + 1) % points.Count].position;
+        float heading = Heading(target - transform.position);
+
+        controller.steerInput = Mathf.Clamp(Mathf.DeltaAngle(transform.eulerAngles.y, heading) / steerAngle, -1f, 1f);
+
+        bool sharpTurnComes = Mathf.Abs(Mathf.DeltaAngle(heading, Heading(next - target))) > sharpTurnAngle
+            && Vector3.Distance(transform.position, target) < controller.speed * 2f
+            && controller.speed > turnSpeed;
+        controller.throttleInput = sharpTurnComes ? 0f : accelerationMod;
+        controller.brakeInput = sharpTurnComes ? brakeMod : 0f;
+    }
+
+    static float Heading(Vector3 direction)
+    {
+        return Mathf.Atan2(direction.x, direction.z) * Mathf.Rad2Deg;
     }
 
     float LapLength()

@@ -173,7 +173,7 @@ public class RaceController : PhotonMatchmakerBehaviour
     CoroutineHost host;
 
     /// <summary>
-    /// Created once, so StopCoroutine can later stop this same instance; a fresh
+    /// The running leaderboard enumerator, kept so StopCoroutine can stop this same instance; a fresh
     /// UpdateLeaderboard() would not match.
     /// </summary>
     IEnumerator updateLeaderboardCoroutine;
@@ -275,8 +275,6 @@ public class RaceController : PhotonMatchmakerBehaviour
 
         for (int i = 0; i < players.Length; i++)
         {
-            // InstantiateOpponent returns null for every random type except ALL_CARS, and the next
-            // lines need a car.
             GameObject car = i == 0 ? playerCar.gameObject : InstantiateOpponent(cars);
 
             Transform root = car.transform;
@@ -352,7 +350,18 @@ public class RaceController : PhotonMatchmakerBehaviour
                     break;
                 }
             case AIRandomType.EXCLUDE_PLAYER_CAR:
+                {
+                    // The index of a car is its CarDataHolder.ID, so the player's model is skipped by ID.
+                    int playerCarId = playerCar.GetComponent<CarDataHolder>().ID;
+                    GameObject[] others = System.Array.FindAll(cars, c => c && c.GetComponent<CarDataHolder>().ID != playerCarId);
+                    result = Instantiate(others[Random.Range(0, others.Length)]);
+                    break;
+                }
             case AIRandomType.ONLY_PLAYER_CAR:
+                {
+                    result = Instantiate(cars[playerCar.GetComponent<CarDataHolder>().ID]);
+                    break;
+                }
             default:
                 {
                     return null;
@@ -523,8 +532,8 @@ public class RaceController : PhotonMatchmakerBehaviour
                     mobileInput.enabled = true;
 
                     raceUI.lapsUI.SetActive(info.laps > 1);
-                    // Reuses the one stored enumerator; once it finishes it cannot run again for a
-                    // later race.
+                    // A finished enumerator cannot run again, so each race gets a fresh one.
+                    updateLeaderboardCoroutine = UpdateLeaderboard();
                     StartCoroutine(updateLeaderboardCoroutine);
 
                     break;

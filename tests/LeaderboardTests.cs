@@ -18,7 +18,9 @@ public class LeaderboardTests : WorldTest
     static EVPSmartAICarController Car(SAICWaypointsContainer track, float x, bool user, float speed)
     {
         var car = Obj(user ? "player" : "car", null, new Vector3(x, 0, 0));
-        car.AddComponent<VehicleController>().speed = speed;
+        var vehicle = car.AddComponent<VehicleController>();
+        vehicle.speed = speed;
+        vehicle.enabled = false;
         var ai = car.AddComponent<EVPSmartAICarController>();
         ai.waypointsContainer = track;
         ai.controlledByUser = user;

@@ -33,6 +33,11 @@ namespace UnityEngine
             if (obj) FrameLoop.pendingDestroy.Add(obj);
         }
 
+        public static T[] FindObjectsOfType<T>() where T : Object
+        {
+            return FrameLoop.objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components).OfType<T>().ToArray();
+        }
+
         public static T Instantiate<T>(T original) where T : Object
         {
             GameObject source = original as GameObject ?? (original as Component).gameObject;
