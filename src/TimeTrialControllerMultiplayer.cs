@@ -4,6 +4,7 @@ using UnityEngine.UI;
 using EVP;
 using System.Collections.Generic;
 using System;
+using System.Linq;
 using UnityEngine.Events;
 
 /// <summary>
@@ -412,16 +413,15 @@ public class TimeTrialControllerMultiplayer : PhotonMatchmakerBehaviour
 			raceUI.rewardText.text = reward.ToString ();
 					
 			// Only the master picks coin spots and broadcasts them, so every client places the
-			// same coins. Each coin gets a distinct index. The array starts filled with zeros, so
-			// index 0 counts as taken from the outset. coinsSpawnPoints therefore needs more
-			// children than coinsContainer, or the retry loop never ends.
+			// same coins. Each coin gets a distinct index: only the spots already picked are
+			// retried, so coinsSpawnPoints needs at least as many children as coinsContainer.
 			if (PhotonNetwork.player.isMasterClient) {
 				int[] positions = new int[coinsContainer.childCount];
 				int pos = 0;
 				for (int i = 0; i < coinsContainer.childCount; i++) {
 					do {
 						pos = UnityEngine.Random.Range (0, coinsSpawnPoints.childCount);
-					} while(positions.Contains(pos));
+					} while(positions.Take(i).Contains(pos));
 					positions [i] = pos;
 				}
 				PhotonNetwork.RPC (photonView, "OnCreateCoins", PhotonTargets.AllViaServer, false, new object[] { positions });
