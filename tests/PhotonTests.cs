@@ -45,34 +45,32 @@ public class PhotonTests : WorldTest
         Assert.False(PhotonNetwork.connected);
     }
 
+    static void Join(Matchmaker m, RoomType type)
+    {
+        m.events.Clear();
+        m.Connect(Build.MultiplayerVersion);
+        Wait(m, "CONNECTED");
+        m.JoinRace(type, "Harbor", 3);
+        Wait(m, "ROOM_JOINED");
+    }
+
     [Fact]
     public void PlayersOfOneRaceMeetInItsRoom()
     {
         var m = Add<Matchmaker>("matchmaker");
-        m.Connect(Build.MultiplayerVersion);
-        Wait(m, "CONNECTED");
-        m.JoinRace(RoomType.RACE, "Harbor", 3);
-        Wait(m, "ROOM_JOINED");
+        Join(m, RoomType.RACE);
         string harbor = PhotonNetwork.room.name;
         PhotonServer.JoinRemotePlayer("Bob");
         FrameLoop.Step(); FrameLoop.Step();
         m.Disconnect();
         Wait(m, "DISCONNECTED");
 
-        m.events.Clear();
-        m.Connect(Build.MultiplayerVersion);
-        Wait(m, "CONNECTED");
-        m.JoinRace(RoomType.TIME_TRIAL, "Harbor", 3);
-        Wait(m, "ROOM_JOINED");
+        Join(m, RoomType.TIME_TRIAL);
         Assert.NotEqual(harbor, PhotonNetwork.room.name);
         m.Disconnect();
         Wait(m, "DISCONNECTED");
 
-        m.events.Clear();
-        m.Connect(Build.MultiplayerVersion);
-        Wait(m, "CONNECTED");
-        m.JoinRace(RoomType.RACE, "Harbor", 3);
-        Wait(m, "ROOM_JOINED");
+        Join(m, RoomType.RACE);
         Assert.Equal(harbor, PhotonNetwork.room.name);
         Assert.Equal(2, PhotonNetwork.room.playerCount);
         Assert.False(PhotonNetwork.player.isMasterClient);
