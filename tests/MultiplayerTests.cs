@@ -105,7 +105,7 @@ public class MultiplayerTests : WorldTest
     }
 
     [Fact]
-    public void TimeTrialPlacesCoinsPaysTheirRewardsWhenTheTimerEndsAndRespawns()
+    public async Task TimeTrialPlacesCoinsPaysTheirRewardsWhenTheTimerEndsAndRespawns()
     {
         string rewardShown = null;
         Transform Children(string name, int count, bool active)
@@ -127,7 +127,8 @@ public class MultiplayerTests : WorldTest
         });
         trial.OnCarEnter();
         Assert.Equal("0 - 500", scene.info.costText.text);
-        Assert.True(Task.Run(() => EnterAndJoin(trial, false)).Wait(TimeSpan.FromSeconds(20)));
+        // With as many spots as coins, a spot picking that never ends fails here instead of hanging.
+        await Task.Run(() => EnterAndJoin(trial, false)).WaitAsync(TimeSpan.FromSeconds(20));
         Assert.True(FrameLoop.RunUntil(() => trial.staticCoin.activeSelf, 1f));
         Assert.Equal(trial.coinsSpawnPoints.Cast<Transform>().Select(s => s.position.x).OrderBy(x => x),
             trial.coinsContainer.Cast<Transform>().Select(c => c.position.x).OrderBy(x => x));
