@@ -12,15 +12,9 @@ public abstract class WorldTest
     protected WorldTest() { FrameLoop.Reset(); }
 
     /// <summary>Adds T to a new object, lets setup fill its fields, then wakes it, as a scene does.</summary>
-    protected static T Add<T>(string name, Action<T> setup = null, Transform parent = null) where T : Component
+    protected static T Add<T>(string name, Action<T> setup = null) where T : Component
     {
-        var go = new GameObject(name);
-        go.SetActive(false);
-        if (parent) go.transform.SetParent(parent);
-        T c = go.AddComponent<T>();
-        setup?.Invoke(c);
-        go.SetActive(true);
-        return c;
+        return RaceScene.Add(name, setup);
     }
 
     protected static GameObject Obj(string name = "obj", Transform parent = null, Vector3 position = default)

@@ -45,7 +45,7 @@ public class PunRPC : Attribute
 {
 }
 
-public enum PhotonTargets { All, Others, MasterClient, AllViaServer }
+public enum PhotonTargets { All, AllViaServer }
 
 public enum DisconnectCause { ServerTimeout }
 
@@ -109,9 +109,6 @@ public class TypedLobby
 
 public class PhotonView : Photon.MonoBehaviour
 {
-    public int viewID;
-    public PhotonPlayer owner;
-
     public void RPC(string methodName, PhotonTargets target, params object[] parameters)
     {
         PhotonNetwork.RPC(this, methodName, target, false, parameters);
@@ -123,7 +120,6 @@ public static class PhotonNetwork
     internal static readonly List<Room> rooms = new List<Room>();
     static readonly List<KeyValuePair<int, Action>> messages = new List<KeyValuePair<int, Action>>();
     static string gameVersion;
-    static int lastViewId;
     static Handler handler;
 
     static PhotonNetwork()
@@ -165,7 +161,7 @@ public static class PhotonNetwork
     /// <summary>Sends the callback to every active MonoBehaviour that has it.</summary>
     internal static void Callback(string name, params object[] args)
     {
-        foreach (var b in FrameLoop.objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<UnityEngine.MonoBehaviour>()).ToList())
+        foreach (var b in UnityEngine.Object.FindObjectsOfType<UnityEngine.MonoBehaviour>())
             if (b) Messages.Send(b, name, args);
     }
 
@@ -247,12 +243,6 @@ public static class PhotonNetwork
     internal static GameObject Spawn(string prefabName, Vector3 position, Quaternion rotation, PhotonPlayer owner)
     {
         GameObject copy = UnityEngine.Object.Instantiate(Resources.Load<GameObject>(prefabName), position, rotation);
-        PhotonView view = copy.GetComponent<PhotonView>();
-        if (view)
-        {
-            view.viewID = ++lastViewId;
-            view.owner = owner;
-        }
         var info = new PhotonMessageInfo(owner);
         foreach (var b in copy.GetComponents<UnityEngine.MonoBehaviour>()) Messages.Send(b, "OnPhotonInstantiate", info);
         return copy;
@@ -260,7 +250,7 @@ public static class PhotonNetwork
 
     /// <summary>
     /// Calls the [PunRPC] method on the view's object: All at once, AllViaServer on the next frame
-    /// as the server's echo. The other clients are played by PhotonServer, so Others reach no one here.
+    /// as the server's echo.
     /// </summary>
     public static void RPC(PhotonView view, string methodName, PhotonTargets target, bool encrypt, params object[] parameters)
     {
@@ -273,8 +263,8 @@ public static class PhotonNetwork
                 if (method != null && method.IsDefined(typeof(PunRPC), true)) Messages.Call(method, b, parameters);
             }
         };
-        if (target == PhotonTargets.All || (target == PhotonTargets.MasterClient && player.isMasterClient)) call();
-        else if (target == PhotonTargets.AllViaServer) Later(call);
+        if (target == PhotonTargets.All) call();
+        else Later(call);
     }
 }
 

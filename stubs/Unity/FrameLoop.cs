@@ -24,7 +24,7 @@ namespace UnityEngine
         public static void Step(float seconds = 0.02f)
         {
             Time.Advance(seconds);
-            var behaviours = objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<MonoBehaviour>()).ToList();
+            var behaviours = Object.FindObjectsOfType<MonoBehaviour>();
             foreach (var b in behaviours.Where(b => !b.started && b.isActiveAndEnabled))
             {
                 b.started = true;
@@ -150,8 +150,6 @@ namespace UnityEngine
         {
             routines.RemoveAll(r => r.enumerator == routine);
         }
-
-        public void StopAllCoroutines() { routines.Clear(); }
 
         public void Invoke(string methodName, float time)
         {
