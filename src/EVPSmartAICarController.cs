@@ -37,6 +37,7 @@ public class EVPSmartAICarController : MonoBehaviour
     public int lap;
     /// <summary>
     /// Completed laps' length plus the distance along the path, so it falls when the car drives back.
+    /// 0 on the first lap until the car reaches waypoint 0.
     /// </summary>
     [HideInInspector]
     public float totalDistancePassed;
@@ -74,7 +75,7 @@ public class EVPSmartAICarController : MonoBehaviour
             }
         }
 
-        totalDistancePassed = lap * LapLength() + DistanceInLap();
+        totalDistancePassed = lap == 0 && currentWaypoint == 0 ? 0f : lap * LapLength() + DistanceInLap();
         maxDistancePassed = Mathf.Max(maxDistancePassed, totalDistancePassed);
 
         if (!controlledByUser)
@@ -116,7 +117,8 @@ public class EVPSmartAICarController : MonoBehaviour
     }
 
     /// <summary>
-    /// From waypoint 0 to the car's place on the segment it drives: negative before waypoint 0.
+    /// From waypoint 0 to the car's place on the segment it drives: negative on the last segment,
+    /// which leads back to waypoint 0.
     /// </summary>
     float DistanceInLap()
     {

@@ -96,4 +96,23 @@ public class LeaderboardTests : WorldTest
         Assert.Equal(0, car.lap);
         Assert.Equal(0f, car.maxDistancePassed);
     }
+
+    [Fact]
+    public void CarsWaitingSideBySideBeforeTheStartLineHaveNoDistanceAndNoRank()
+    {
+        var track = Track();
+        var left = Car(track, 0, true, 0);
+        var right = Car(track, 0, false, 0);
+        left.transform.position = new Vector3(-2, 0, 10);
+        right.transform.position = new Vector3(2, 0, 10);
+        var board = Add<Leaderboard>("board", b =>
+        {
+            b.positionText = Text(); b.wrongWayIndicator = Obj("wrong way");
+            b.GetComponent<GameController>().cars = new[] { left.gameObject, right.gameObject };
+        });
+
+        FrameLoop.Run(1f);
+        Assert.Equal(0f, right.totalDistancePassed);
+        Assert.Equal("0 / 2", board.positionText.text);
+    }
 }
