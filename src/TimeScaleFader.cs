@@ -21,8 +21,9 @@ public class TimeScaleFader : MonoBehaviour {
 
 	IEnumerator UpdateFade() {
 
-		// Each step moves by the full gap times deltaTime, so the change rate stays constant.
-		Time.timeScale += ( targetValue - startValue ) * Time.deltaTime;
+		// Each step moves by the full gap times deltaTime, so the change rate stays constant, and
+		// never past the target.
+		Time.timeScale = Mathf.MoveTowards( Time.timeScale, targetValue, Mathf.Abs( targetValue - startValue ) * Time.deltaTime );
 
 		yield return new WaitForSeconds( Time.deltaTime );
 

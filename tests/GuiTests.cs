@@ -83,11 +83,13 @@ public class GuiTests : WorldTest
     {
         var fader = Add<TimeScaleFader>("fader");
         FrameLoop.Step();
-        fader.Fade(0.2f);
+        fader.Fade(0.3f);
+        Assert.True(FrameLoop.RunUntil(() => Time.timeScale == 0.3f, 10f, 1 / 60f));
+        fader.Fade(1f);
+        Assert.True(FrameLoop.RunUntil(() => Time.timeScale == 1f, 10f, 1 / 60f));
 
-        Assert.True(FrameLoop.RunUntil(() => Time.timeScale == 0.2f, 10f, 0.005f));
         fader.Reset();
-        Assert.Equal(1f, Time.timeScale);
+        Assert.Equal(0.3f, Time.timeScale);
     }
 
     [Fact]

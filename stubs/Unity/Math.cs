@@ -133,6 +133,7 @@ namespace UnityEngine
         public static float Clamp(float v, float min, float max) { return Math.Max(min, Math.Min(max, v)); }
         public static float Clamp01(float v) { return Clamp(v, 0f, 1f); }
         public static float Lerp(float a, float b, float t) { return a + (b - a) * Clamp01(t); }
+        public static float MoveTowards(float current, float target, float maxDelta) { return Math.Abs(target - current) <= maxDelta ? target : current + Math.Sign(target - current) * maxDelta; }
         public static float Repeat(float t, float length) { return t - (float)Math.Floor(t / length) * length; }
         public static float Atan2(float y, float x) { return (float)Math.Atan2(y, x); }
         public static float DeltaAngle(float current, float target) { return Repeat(target - current + 180f, 360f) - 180f; }
