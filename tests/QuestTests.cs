@@ -121,4 +121,15 @@ public class QuestTests : WorldTest
             LangManager.onLanguageChanged -= handler;
         }
     }
+
+    [Fact]
+    public void LangManagerFallsBackToTheDefaultLangFileInResources()
+    {
+        var lang = Add<LangManager>("lang");
+        Assert.Null(lang.Get("play"));
+
+        Resources.Register(LangManager.DEFAULT_LANG_FILE_NAME, new TextAsset("<lang><text id='play'><English>Play</English></text></lang>"));
+        Assert.True(lang.LoadLangFile());
+        Assert.Equal("Play", lang.Get("play"));
+    }
 }

@@ -9,8 +9,15 @@ namespace RALNEDEX.Locale
     /// </summary>
     public static class LangDocumentUtil
     {
+        /// <summary>
+        /// Without a file, the default lang file from Resources; null when neither exists.
+        /// </summary>
         public static XmlDocument LoadFile(TextAsset file)
         {
+            if (!file)
+            {
+                file = Resources.Load<TextAsset>(LangManager.DEFAULT_LANG_FILE_NAME);
+            }
             if (!file)
             {
                 return null;
