@@ -4,6 +4,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.UI;
 using Xunit;
 
@@ -62,16 +63,16 @@ public class MultiplayerTests : WorldTest
         Assert.Equal("-53.0m", rows[0].distantionText.text);
         Assert.Equal("2 / 2", scene.ui.positionText.text);
 
-        PhotonServer.LeaveRemotePlayer(bob);
-        FrameLoop.Run(0.5f);
-        Assert.True(rows[0].disconnectedImage.gameObject.activeSelf);
-        Assert.False(rows[1].disconnectedImage.gameObject.activeSelf);
-
         foreach (var p in RaceScene.TrackPoints.Skip(1).Concat(RaceScene.TrackPoints.Take(1)))
         {
             bobCar.position = p;
             FrameLoop.Step(); FrameLoop.Step();
         }
+        PhotonServer.LeaveRemotePlayer(bob);
+        FrameLoop.Run(0.5f);
+        Assert.False(bobCar);
+        Assert.True(rows[0].disconnectedImage.gameObject.activeSelf);
+        Assert.False(rows[1].disconnectedImage.gameObject.activeSelf);
         Assert.True(FrameLoop.RunUntil(() => { scene.DrivePlayer(1f); return finished; }, 60f));
         Assert.True(scene.ui.failUI.activeSelf);
         Assert.Equal(750 + 125, scene.money.Money);
@@ -102,6 +103,61 @@ public class MultiplayerTests : WorldTest
         Click(scene.info.startButton.GetComponent<Button>());
         Assert.Equal(2, entered);
         Assert.Equal(1000, scene.money.Money);
+    }
+
+    [Fact]
+    public void ExitingRightAfterTheNicknameLeavesNoRoomForTheRetry()
+    {
+        var race = Point<RaceControllerMultiplayer>(r => { });
+        for (int attempt = 0; attempt < 2; attempt++)
+        {
+            race.OnCarEnter();
+            Click(scene.info.startButton.GetComponent<Button>());
+            Click(scene.ui.enterNicknameButton);
+            if (attempt == 0) race.ExitRace(false);
+            FrameLoop.Run(1f);
+        }
+        Assert.Equal(1, PhotonNetwork.room.playerCount);
+        Assert.Equal(1000, scene.money.Money);
+        // The retry's room fills and counts down.
+        PhotonServer.JoinRemotePlayer("Bob");
+        Assert.True(FrameLoop.RunUntil(() => scene.ui.countDownText.text != "", 5f));
+    }
+
+    /// <summary>The connection is lost in the countdown: the race ends in free roam and does not start later.</summary>
+    void LoseConnectionInTheCountdown(UnityEvent onRaceStart)
+    {
+        int started = 0;
+        onRaceStart.AddListener(() => started++);
+        Assert.True(FrameLoop.RunUntil(() => scene.ui.countDownText.text != "", 5f));
+        PhotonServer.LoseConnection();
+        Assert.True(FrameLoop.RunUntil(() => freeRoamCar.gameObject.activeSelf, 1f));
+        FrameLoop.Run(5f);
+        Assert.Same(freeRoamCar, scene.game.GetPlayerCar());
+        Assert.Equal(0, started);
+    }
+
+    [Fact]
+    public void ALostConnectionInTheCountdownEndsTheRaceAndTakesTheRoomsCars()
+    {
+        var race = Point<RaceControllerMultiplayer>(r => r.countDownSeconds = 2);
+        EnterAndJoin(race, true);
+        var bobCar = PhotonServer.InstantiateRemote(bob, "Cars/Police", Spawn(1).position, Spawn(1).rotation);
+        LoseConnectionInTheCountdown(race.mainEvents.onRaceStart);
+        Assert.False(bobCar);
+    }
+
+    [Fact]
+    public void ALostConnectionInTheTimeTrialCountdownSendsNoFinish()
+    {
+        var trial = Point<TimeTrialControllerMultiplayer>(t =>
+        {
+            t.opponentsCount = 0; t.countDownSeconds = 1; t.raceTime = 2;
+            t.coinsSpawnPoints = Obj("Spots").transform; t.coinsContainer = Obj("Coins").transform; t.staticCoin = Obj("Static coin");
+        });
+        EnterAndJoin(trial, false);
+        string printed = Printed(() => LoseConnectionInTheCountdown(trial.mainEvents.onRaceStart));
+        Assert.DoesNotContain("MULTIPLAYER_RACE_FINISH", printed);
     }
 
     [Fact]

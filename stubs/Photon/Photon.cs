@@ -119,6 +119,8 @@ public static class PhotonNetwork
 {
     internal static readonly List<Room> rooms = new List<Room>();
     static readonly List<KeyValuePair<int, Action>> messages = new List<KeyValuePair<int, Action>>();
+    /// <summary>The objects that Instantiate made, with their owners: they go when their room is left.</summary>
+    internal static readonly List<KeyValuePair<GameObject, PhotonPlayer>> instantiated = new List<KeyValuePair<GameObject, PhotonPlayer>>();
     static string gameVersion;
     static Handler handler;
 
@@ -128,6 +130,7 @@ public static class PhotonNetwork
         {
             rooms.Clear();
             messages.Clear();
+            instantiated.Clear();
             connected = connecting = false;
             room = null;
             player = new PhotonPlayer(true);
@@ -141,14 +144,16 @@ public static class PhotonNetwork
     public static Room room { get; private set; }
     public static PhotonPlayer player { get; private set; } = new PhotonPlayer(true);
 
-    /// <summary>Pumps the server's answers, each on a frame after it was sent, in the order sent.</summary>
+    /// <summary>
+    /// Pumps the server's answers, each on a frame after it was sent, in the order sent. An answer
+    /// that a disconnect ended on the way does not arrive.
+    /// </summary>
     class Handler : UnityEngine.MonoBehaviour
     {
         void Update()
         {
-            var due = messages.Where(m => m.Key < Time.frameCount).ToList();
-            messages.RemoveAll(due.Contains);
-            due.ForEach(m => m.Value());
+            foreach (var m in messages.Where(m => m.Key < Time.frameCount).ToList())
+                if (messages.Remove(m)) m.Value();
         }
     }
 
@@ -178,8 +183,10 @@ public static class PhotonNetwork
         return true;
     }
 
+    /// <summary>Ends every request still pending; the room is left when the answer comes.</summary>
     public static void Disconnect()
     {
+        messages.Clear();
         Later(() =>
         {
             Drop();
@@ -187,17 +194,22 @@ public static class PhotonNetwork
         });
     }
 
+    /// <summary>Leaves the room, destroying its networked objects at the end of the frame, and the connection.</summary>
     internal static void Drop()
     {
+        messages.Clear();
+        instantiated.ForEach(o => UnityEngine.Object.Destroy(o.Key));
+        instantiated.Clear();
         room?.players.Remove(player);
         if (room != null && room.playerCount == 0) rooms.Remove(room);
         room = null;
         connected = connecting = false;
     }
 
-    /// <summary>Joins an open room of this game version with a free place whose properties match.</summary>
+    /// <summary>Joins an open room of this game version with a free place whose properties match. Needs a connection.</summary>
     public static bool JoinRandomRoom(Hashtable expectedCustomRoomProperties, byte expectedMaxPlayers)
     {
+        if (!connected) return false;
         Later(() =>
         {
             Room found = rooms.FirstOrDefault(r => r.open && r.version == gameVersion && r.playerCount < r.maxPlayers
@@ -209,8 +221,10 @@ public static class PhotonNetwork
         return true;
     }
 
+    /// <summary>Needs a connection.</summary>
     public static bool CreateRoom(string roomName, RoomOptions roomOptions, TypedLobby typedLobby)
     {
+        if (!connected) return false;
         Later(() =>
         {
             roomName = roomName ?? Guid.NewGuid().ToString();
@@ -243,6 +257,7 @@ public static class PhotonNetwork
     internal static GameObject Spawn(string prefabName, Vector3 position, Quaternion rotation, PhotonPlayer owner)
     {
         GameObject copy = UnityEngine.Object.Instantiate(Resources.Load<GameObject>(prefabName), position, rotation);
+        instantiated.Add(new KeyValuePair<GameObject, PhotonPlayer>(copy, owner));
         var info = new PhotonMessageInfo(owner);
         foreach (var b in copy.GetComponents<UnityEngine.MonoBehaviour>()) Messages.Send(b, "OnPhotonInstantiate", info);
         return copy;
@@ -250,10 +265,11 @@ public static class PhotonNetwork
 
     /// <summary>
     /// Calls the [PunRPC] method on the view's object: All at once, AllViaServer on the next frame
-    /// as the server's echo.
+    /// as the server's echo. Needs a room.
     /// </summary>
     public static void RPC(PhotonView view, string methodName, PhotonTargets target, bool encrypt, params object[] parameters)
     {
+        if (!inRoom) return;
         Action call = () =>
         {
             if (!view) return;
@@ -288,11 +304,14 @@ public static class PhotonServer
         return remote;
     }
 
+    /// <summary>A remote player leaves the room, taking the objects it instantiated with it.</summary>
     public static void LeaveRemotePlayer(PhotonPlayer remote)
     {
         PhotonNetwork.Later(() =>
         {
             PhotonNetwork.room?.players.Remove(remote);
+            foreach (var o in PhotonNetwork.instantiated.Where(o => o.Value == remote)) UnityEngine.Object.Destroy(o.Key);
+            PhotonNetwork.instantiated.RemoveAll(o => o.Value == remote);
             PhotonNetwork.Callback("OnPhotonPlayerDisconnected", remote);
         });
     }
