@@ -84,7 +84,12 @@ public class PhotonMatchmakerBehaviour : Photon.PunBehaviour
     {
         if (joiningRace != null)
         {
-            PhotonNetwork.CreateRoom(null, new RoomOptions { MaxPlayers = joiningMaxPlayers, CustomRoomProperties = joiningRace }, null);
+            PhotonNetwork.CreateRoom(null, new RoomOptions
+            {
+                MaxPlayers = joiningMaxPlayers,
+                CustomRoomProperties = joiningRace,
+                CustomRoomPropertiesForLobby = new[] { ROOM_TYPE_PROPERTY, RACE_NAME_PROPERTY }
+            }, null);
         }
     }
 

@@ -89,6 +89,7 @@ public class Room
     internal readonly List<PhotonPlayer> players = new List<PhotonPlayer>();
     internal string version;
     internal int lastActorId;
+    internal string[] lobbyProperties;
 
     public string name { get; internal set; }
     public int maxPlayers { get; internal set; }
@@ -101,6 +102,8 @@ public class RoomOptions
 {
     public byte MaxPlayers;
     public Hashtable CustomRoomProperties;
+    /// <summary>The custom properties that JoinRandomRoom can filter on.</summary>
+    public string[] CustomRoomPropertiesForLobby = new string[0];
 }
 
 public class TypedLobby
@@ -206,7 +209,10 @@ public static class PhotonNetwork
         connected = connecting = false;
     }
 
-    /// <summary>Joins an open room of this game version with a free place whose properties match. Needs a connection.</summary>
+    /// <summary>
+    /// Joins an open room of this game version with a free place whose properties listed for the
+    /// lobby match. Needs a connection.
+    /// </summary>
     public static bool JoinRandomRoom(Hashtable expectedCustomRoomProperties, byte expectedMaxPlayers)
     {
         if (!connected) return false;
@@ -214,7 +220,7 @@ public static class PhotonNetwork
         {
             Room found = rooms.FirstOrDefault(r => r.open && r.version == gameVersion && r.playerCount < r.maxPlayers
                 && (expectedMaxPlayers == 0 || r.maxPlayers == expectedMaxPlayers)
-                && expectedCustomRoomProperties.All(p => Equals(r.CustomProperties[p.Key], p.Value)));
+                && expectedCustomRoomProperties.All(p => r.lobbyProperties.Contains(p.Key as string) && Equals(r.CustomProperties[p.Key], p.Value)));
             if (found == null) Callback("OnPhotonRandomJoinFailed", (object)new object[] { (short)32760, "No match found" });
             else Join(found);
         });
@@ -233,7 +239,7 @@ public static class PhotonNetwork
                 Callback("OnPhotonCreateRoomFailed", (object)new object[] { (short)32766, "A game with this name exists already" });
                 return;
             }
-            var created = new Room { name = roomName, version = gameVersion, maxPlayers = roomOptions.MaxPlayers, CustomProperties = roomOptions.CustomRoomProperties ?? new Hashtable() };
+            var created = new Room { name = roomName, version = gameVersion, maxPlayers = roomOptions.MaxPlayers, CustomProperties = roomOptions.CustomRoomProperties ?? new Hashtable(), lobbyProperties = roomOptions.CustomRoomPropertiesForLobby };
             rooms.Add(created);
             Join(created);
         });
