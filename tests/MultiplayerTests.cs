@@ -26,6 +26,7 @@ public class MultiplayerTests : WorldTest
     void Click(Button button) { button.onClick.Invoke(); }
     Transform Spawn(int i) { return scene.spawnPoints.GetChild(i); }
     bool InputOn { get { return scene.game.GetPlayerCar().GetComponent<VehicleStandardInput>().enabled; } }
+    bool CountingDown { get { return scene.ui.countDownText.text != ""; } }
 
     /// <summary>OnCarEnter, start, the nickname; then the room is joined, filled by Bob when he plays, and READY.</summary>
     void EnterAndJoin(Component point, bool withBob)
@@ -121,7 +122,7 @@ public class MultiplayerTests : WorldTest
         Assert.Equal(1000, scene.money.Money);
         // The retry's room fills and counts down.
         PhotonServer.JoinRemotePlayer("Bob");
-        Assert.True(FrameLoop.RunUntil(() => scene.ui.countDownText.text != "", 5f));
+        Assert.True(FrameLoop.RunUntil(() => CountingDown, 5f));
     }
 
     /// <summary>The connection is lost in the countdown: the race ends in free roam and does not start later.</summary>
@@ -129,7 +130,7 @@ public class MultiplayerTests : WorldTest
     {
         int started = 0;
         onRaceStart.AddListener(() => started++);
-        Assert.True(FrameLoop.RunUntil(() => scene.ui.countDownText.text != "", 5f));
+        Assert.True(FrameLoop.RunUntil(() => CountingDown, 5f));
         PhotonServer.LoseConnection();
         Assert.True(FrameLoop.RunUntil(() => freeRoamCar.gameObject.activeSelf, 1f));
         FrameLoop.Run(5f);
