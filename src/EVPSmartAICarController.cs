@@ -37,7 +37,7 @@ public class EVPSmartAICarController : MonoBehaviour
     public int lap;
     /// <summary>
     /// Completed laps' length plus the distance along the path, so it falls when the car drives back.
-    /// 0 on the first lap until the car reaches waypoint 0.
+    /// 0 on the first lap until the car reaches waypoint 0, and never below 0 on the first lap.
     /// </summary>
     [HideInInspector]
     public float totalDistancePassed;
@@ -75,7 +75,7 @@ public class EVPSmartAICarController : MonoBehaviour
             }
         }
 
-        totalDistancePassed = lap == 0 && currentWaypoint == 0 ? 0f : lap * LapLength() + DistanceInLap();
+        totalDistancePassed = lap > 0 ? lap * LapLength() + DistanceInLap() : currentWaypoint == 0 ? 0f : Mathf.Max(0f, DistanceInLap());
         maxDistancePassed = Mathf.Max(maxDistancePassed, totalDistancePassed);
 
         if (!controlledByUser)

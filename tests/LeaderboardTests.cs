@@ -103,8 +103,8 @@ public class LeaderboardTests : WorldTest
         var track = Track();
         var left = Car(track, 0, true, 0);
         var right = Car(track, 0, false, 0);
-        left.transform.position = new Vector3(-2, 0, 10);
-        right.transform.position = new Vector3(2, 0, 10);
+        left.transform.position = new Vector3(-3, 0, -2);
+        right.transform.position = new Vector3(-3, 0, 2);
         var board = Add<Leaderboard>("board", b =>
         {
             b.positionText = Text(); b.wrongWayIndicator = Obj("wrong way");
@@ -112,6 +112,7 @@ public class LeaderboardTests : WorldTest
         });
 
         FrameLoop.Run(1f);
+        Assert.Equal(0f, left.totalDistancePassed);
         Assert.Equal(0f, right.totalDistancePassed);
         Assert.Equal("0 / 2", board.positionText.text);
     }

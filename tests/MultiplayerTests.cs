@@ -61,7 +61,7 @@ public class MultiplayerTests : WorldTest
         FrameLoop.Run(0.5f);
         var rows = scene.ui.leaderboardContainer.Cast<Transform>().Select(t => t.GetComponent<LeaderboardPlayerHolder>()).ToArray();
         Assert.Equal(new[] { "Bob", "Ann" }, rows.Take(2).Select(r => r.nameText.text));
-        Assert.Equal("-53.0m", rows[0].distantionText.text);
+        Assert.Equal("-50.0m", rows[0].distantionText.text);
         Assert.Equal("2 / 2", scene.ui.positionText.text);
 
         foreach (var p in RaceScene.TrackPoints.Skip(1).Concat(RaceScene.TrackPoints.Take(1)))
