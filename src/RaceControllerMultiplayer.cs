@@ -757,6 +757,13 @@ public class RaceControllerMultiplayer : PhotonMatchmakerBehaviour
     [PunRPC]
     public void StartRace()
     {
+        // Every client sends StartRace when its own countdown ends. Only the first one starts the
+        // race.
+        if (state != GameState.COUNTDOWN)
+        {
+            return;
+        }
+
         OnGameStateChanged(GameState.STARTED);
     }
 

@@ -679,6 +679,10 @@ public class TimeTrialControllerMultiplayer : PhotonMatchmakerBehaviour
 	[PunRPC]
 	public void StartRace()
 	{
+		// Every client sends StartRace when its own countdown ends. Only the first one starts the
+		// race.
+		if (state != GameState.COUNTDOWN)
+			return;
 		OnGameStateChanged (GameState.STARTED);
 	}
 

@@ -46,7 +46,13 @@ public class MultiplayerTests : WorldTest
     public void MultiplayerRaceRunsWithARemotePlayerToTheFinishAndBack()
     {
         bool finished = false;
-        var race = Point<RaceControllerMultiplayer>(r => { r.countDownSeconds = 2; r.resetSeconds = 20f; r.mainEvents.onRaceEnd.AddListener(() => finished = true); });
+        int started = 0;
+        var race = Point<RaceControllerMultiplayer>(r =>
+        {
+            r.countDownSeconds = 2; r.resetSeconds = 20f;
+            r.mainEvents.onRaceStart.AddListener(() => started++);
+            r.mainEvents.onRaceEnd.AddListener(() => finished = true);
+        });
         EnterAndJoin(race, true);
         Transform car = scene.game.GetPlayerCar();
         Assert.Equal(750, scene.money.Money);
@@ -56,7 +62,10 @@ public class MultiplayerTests : WorldTest
         Transform bobCar = PhotonServer.InstantiateRemote(bob, "Cars/Police", Spawn(1).position, Spawn(1).rotation).transform;
 
         Assert.True(FrameLoop.RunUntil(() => InputOn, 5f));
+        // Bob's countdown ends too, and his client also sends StartRace.
+        race.photonView.RPC("StartRace", PhotonTargets.AllViaServer);
         FrameLoop.Step();
+        Assert.Equal(1, started);
         bobCar.position = new Vector3(50, 0, 0);
         FrameLoop.Run(0.5f);
         var rows = scene.ui.leaderboardContainer.Cast<Transform>().Select(t => t.GetComponent<LeaderboardPlayerHolder>()).ToArray();
@@ -165,6 +174,7 @@ public class MultiplayerTests : WorldTest
     public async Task TimeTrialPlacesCoinsPaysTheirRewardsWhenTheTimerEndsAndRespawns()
     {
         string rewardShown = null;
+        int started = 0;
         Transform Children(string name, int count, bool active)
         {
             var parent = Obj(name).transform;
@@ -173,7 +183,8 @@ public class MultiplayerTests : WorldTest
         }
         var trial = Point<TimeTrialControllerMultiplayer>(t =>
         {
-            t.opponentsCount = 0; t.countDownSeconds = 1; t.raceTime = 10;
+            t.opponentsCount = 1; t.countDownSeconds = 1; t.raceTime = 10;
+            t.mainEvents.onRaceStart.AddListener(() => started++);
             t.coinsSpawnPoints = Children("Spot", 3, true);
             t.coinsContainer = Children("Coin", 3, false);
             t.staticCoin = Obj("Static coin");
@@ -185,13 +196,16 @@ public class MultiplayerTests : WorldTest
         trial.OnCarEnter();
         Assert.Equal("0 - 500", scene.info.costText.text);
         // With as many spots as coins, a spot picking that never ends fails here instead of hanging.
-        await Task.Run(() => EnterAndJoin(trial, false)).WaitAsync(TimeSpan.FromSeconds(20));
+        await Task.Run(() => EnterAndJoin(trial, true)).WaitAsync(TimeSpan.FromSeconds(20));
         Assert.True(FrameLoop.RunUntil(() => trial.staticCoin.activeSelf, 1f));
         Assert.Equal(trial.coinsSpawnPoints.Cast<Transform>().Select(s => s.position.x).OrderBy(x => x),
             trial.coinsContainer.Cast<Transform>().Select(c => c.position.x).OrderBy(x => x));
 
         Assert.True(FrameLoop.RunUntil(() => InputOn, 3f));
+        // Bob's countdown ends too, and his client also sends StartRace.
+        trial.photonView.RPC("StartRace", PhotonTargets.AllViaServer);
         FrameLoop.Run(1f);
+        Assert.Equal(1, started);
         Assert.Equal(Color.green, scene.ui.timerText.color);
         trial.OnCoinCapture(1);
         trial.OnStaticCoinCapture();
