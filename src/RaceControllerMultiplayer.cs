@@ -460,7 +460,8 @@ public class RaceControllerMultiplayer : PhotonMatchmakerBehaviour
                 players.Clear();
 
                 // Subscribed in PREPARE so remote cars spawned before this client reaches READY
-                // are still captured.
+                // are still captured, and kept until NONE, so a car whose message comes after the
+                // master's countdown is too.
                 MultiplayerSpawnController.onPlayerInstantiated += MultiplayerSpawnController_onPlayerInstantiated;
                 break;
             case GameState.READY:
@@ -507,9 +508,6 @@ public class RaceControllerMultiplayer : PhotonMatchmakerBehaviour
                 StartCoroutine(UpdateCountDown());
                 raceUI.countDownUI.SetActive(true);
                 finishPlane.SetActive(false);
-
-                // Cars instantiated after the countdown starts are no longer added to the race.
-                MultiplayerSpawnController.onPlayerInstantiated -= MultiplayerSpawnController_onPlayerInstantiated;
 
                 Analytics.AnalyticsEventTracker.Track(Analytics.FlurryEvent.MULTIPLAYER_RACE_START, new KeyValuePair<string, string>("name", info.raceName));
                 break;
@@ -609,6 +607,7 @@ public class RaceControllerMultiplayer : PhotonMatchmakerBehaviour
                 gameController.SetPlayerCar(destCarPoint.gameObject, false);
 
                 players.Clear();
+                MultiplayerSpawnController.onPlayerInstantiated -= MultiplayerSpawnController_onPlayerInstantiated;
 
                 // Leaving from READY or later starts the resetSeconds cooldown, because the fee
                 // was taken and a car spawned. Earlier states reset at once. A non-GameState arg

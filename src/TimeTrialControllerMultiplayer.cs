@@ -366,8 +366,8 @@ public class TimeTrialControllerMultiplayer : PhotonMatchmakerBehaviour
 
 			players.Clear ();
 
-			// Remote cars are registered only between PREPARE and COUNTDOWN, where this handler is
-			// removed.
+			// Remote cars are registered from PREPARE until NONE, where this handler is removed, so
+			// a car whose message comes after the master's countdown is too.
 			MultiplayerSpawnController.onPlayerInstantiated += MultiplayerSpawnController_onPlayerInstantiated;
 			
 			break;
@@ -436,8 +436,6 @@ public class TimeTrialControllerMultiplayer : PhotonMatchmakerBehaviour
 			StartCoroutine (UpdateCountDown ());
 
 			raceUI.countDownUI.SetActive (true);
-
-			MultiplayerSpawnController.onPlayerInstantiated -= MultiplayerSpawnController_onPlayerInstantiated;
 
 			Analytics.AnalyticsEventTracker.Track (Analytics.FlurryEvent.MULTIPLAYER_RACE_START,
 				new KeyValuePair<string, string> ("name", info.raceName),
@@ -517,6 +515,7 @@ public class TimeTrialControllerMultiplayer : PhotonMatchmakerBehaviour
 			gameController.SetPlayerCar (playerCarPrefab.gameObject, false);
 
 			players.Clear ();
+			MultiplayerSpawnController.onPlayerInstantiated -= MultiplayerSpawnController_onPlayerInstantiated;
 
 			// Leaving from READY or later defers the reset by resetSeconds and locks the start
 			// button for the same time. Leaving from an earlier state resets at once.

@@ -59,6 +59,8 @@ public class MultiplayerTests : WorldTest
         Assert.NotSame(freeRoamCar, car);
         Assert.False(freeRoamCar.gameObject.activeSelf);
         Assert.Equal(Spawn(0).position, car.position);
+        // Bob's car comes after the master's countdown message.
+        Assert.True(FrameLoop.RunUntil(() => CountingDown, 1f));
         Transform bobCar = PhotonServer.InstantiateRemote(bob, "Cars/Police", Spawn(1).position, Spawn(1).rotation).transform;
 
         Assert.True(FrameLoop.RunUntil(() => InputOn, 5f));
