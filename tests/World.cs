@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -9,7 +10,12 @@ using Xunit;
 /// <summary>Each test starts from a clean stand-in world.</summary>
 public abstract class WorldTest
 {
-    protected WorldTest() { FrameLoop.Reset(); }
+    protected WorldTest()
+    {
+        FrameLoop.Reset();
+        // The spawn event is static and outlives a test's race points: each test starts without listeners.
+        typeof(MultiplayerSpawnController).GetField("onPlayerInstantiated", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+    }
 
     /// <summary>Adds T to a new object, lets setup fill its fields, then wakes it, as a scene does.</summary>
     protected static T Add<T>(string name, Action<T> setup = null) where T : Component
