@@ -460,6 +460,11 @@ public class TimeTrialControllerMultiplayer : PhotonMatchmakerBehaviour
 			raceEndTime = Time.unscaledTime + raceTime;
 			StartCoroutine (UpdateRaceTimer ());
 
+			// A completed IEnumerator cannot be restarted, so each race gets a fresh one.
+			StopCoroutine (updateLeaderboardCoroutine);
+			updateLeaderboardCoroutine = UpdateLeaderboard ();
+			StartCoroutine (updateLeaderboardCoroutine);
+
 			break;
 		case GameState.FINISHED:
 
@@ -477,6 +482,8 @@ public class TimeTrialControllerMultiplayer : PhotonMatchmakerBehaviour
 			playerRacer.aiController.controller.brakeInput = 1;
 
 			money.AddMoney(reward);
+
+			StopCoroutine (updateLeaderboardCoroutine);
 
 			Analytics.AnalyticsEventTracker.Track (Analytics.FlurryEvent.MULTIPLAYER_RACE_FINISH,
 				new KeyValuePair<string, string> ("name", info.raceName),

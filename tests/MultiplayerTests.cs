@@ -203,11 +203,16 @@ public class MultiplayerTests : WorldTest
         Assert.Equal(trial.coinsSpawnPoints.Cast<Transform>().Select(s => s.position.x).OrderBy(x => x),
             trial.coinsContainer.Cast<Transform>().Select(c => c.position.x).OrderBy(x => x));
 
+        // Bob's car comes after the master's countdown message.
+        Assert.True(FrameLoop.RunUntil(() => CountingDown, 1f));
+        PhotonServer.InstantiateRemote(bob, "Cars/Police", Spawn(1).position, Spawn(1).rotation);
         Assert.True(FrameLoop.RunUntil(() => InputOn, 3f));
         // Bob's countdown ends too, and his client also sends StartRace.
         trial.photonView.RPC("StartRace", PhotonTargets.AllViaServer);
         FrameLoop.Run(1f);
         Assert.Equal(1, started);
+        var rows = scene.ui.leaderboardContainer.Cast<Transform>().Select(t => t.GetComponent<LeaderboardPlayerHolder>().nameText.text);
+        Assert.Equal(new[] { "Ann", "Bob" }, rows.Take(2).OrderBy(n => n));
         Assert.Equal(Color.green, scene.ui.timerText.color);
         trial.OnCoinCapture(1);
         trial.OnStaticCoinCapture();
