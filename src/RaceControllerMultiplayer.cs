@@ -465,8 +465,12 @@ public class RaceControllerMultiplayer : PhotonMatchmakerBehaviour
                 MultiplayerSpawnController.onPlayerInstantiated += MultiplayerSpawnController_onPlayerInstantiated;
                 break;
             case GameState.READY:
-                // The entry fee is taken once the room is full, before the race car is spawned.
-                money.GetMoney(info.rateCost);
+                // The entry fee is taken once the room is full, before the race car is spawned. A
+                // free race takes none.
+                if (!info.free)
+                {
+                    money.GetMoney(info.rateCost);
+                }
 
                 multiplayerEvents.onRoomReady.Invoke();
 

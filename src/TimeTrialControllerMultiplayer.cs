@@ -407,7 +407,9 @@ public class TimeTrialControllerMultiplayer : PhotonMatchmakerBehaviour
 			reward = 0;
 			// Counts the container coins plus the static coin.
 			coinsCount = coinsContainer.childCount + 1;
-			money.GetMoney (info.rateCost);
+			// A free race takes no fee.
+			if (!info.free)
+				money.GetMoney (info.rateCost);
 			raceUI.lapsUI.SetActive(false);
 			raceUI.lapsText.text = string.Empty;
 			raceUI.rewardText.text = reward.ToString ();

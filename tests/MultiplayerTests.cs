@@ -152,11 +152,12 @@ public class MultiplayerTests : WorldTest
     [Fact]
     public void ALostConnectionInTheCountdownEndsTheRaceAndTakesTheRoomsCars()
     {
-        var race = Point<RaceControllerMultiplayer>(r => r.countDownSeconds = 2);
+        var race = Point<RaceControllerMultiplayer>(r => { r.countDownSeconds = 2; r.info.free = true; });
         EnterAndJoin(race, true);
         var bobCar = PhotonServer.InstantiateRemote(bob, "Cars/Police", Spawn(1).position, Spawn(1).rotation);
         LoseConnectionInTheCountdown(race.mainEvents.onRaceStart);
         Assert.False(bobCar);
+        Assert.Equal(1000, scene.money.Money);
     }
 
     [Fact]
@@ -164,12 +165,13 @@ public class MultiplayerTests : WorldTest
     {
         var trial = Point<TimeTrialControllerMultiplayer>(t =>
         {
-            t.opponentsCount = 0; t.countDownSeconds = 1; t.raceTime = 2;
+            t.opponentsCount = 0; t.countDownSeconds = 1; t.raceTime = 2; t.info.free = true;
             t.coinsSpawnPoints = Obj("Spots").transform; t.coinsContainer = Obj("Coins").transform; t.staticCoin = Obj("Static coin");
         });
         EnterAndJoin(trial, false);
         string printed = Printed(() => LoseConnectionInTheCountdown(trial.mainEvents.onRaceStart));
         Assert.DoesNotContain("MULTIPLAYER_RACE_FINISH", printed);
+        Assert.Equal(1000, scene.money.Money);
     }
 
     [Fact]
