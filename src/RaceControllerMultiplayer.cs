@@ -613,9 +613,9 @@ public class RaceControllerMultiplayer : PhotonMatchmakerBehaviour
                 players.Clear();
                 MultiplayerSpawnController.onPlayerInstantiated -= MultiplayerSpawnController_onPlayerInstantiated;
 
-                // Leaving from READY or later starts the resetSeconds cooldown, because the fee
-                // was taken and a car spawned. Earlier states reset at once. A non-GameState arg
-                // does neither.
+                // Leaving from READY or later starts the resetSeconds cooldown, because the fee,
+                // if any, was taken and a car spawned. Earlier states reset at once. A
+                // non-GameState arg does neither.
                 if (arg is GameState)
                 {
                     switch ((GameState)(object)arg)
