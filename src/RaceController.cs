@@ -334,8 +334,8 @@ public class RaceController : PhotonMatchmakerBehaviour
         h.aiController.controller.Reset();
 
         h.behaviour.musicPlayer.gameObject.SetActive(false);
-        // Requires a DayTimeCycle on sunTransform; without one, timeCycle is null here.
-        h.behaviour.FrontLight(timeCycle.currentState == DayTimeCycle.DayState.NIGHT);
+        // Without a DayTimeCycle on sunTransform the lights stay off.
+        h.behaviour.FrontLight(timeCycle && timeCycle.currentState == DayTimeCycle.DayState.NIGHT);
     }
 
     GameObject InstantiateOpponent(GameObject[] cars)

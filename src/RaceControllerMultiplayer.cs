@@ -282,9 +282,8 @@ public class RaceControllerMultiplayer : PhotonMatchmakerBehaviour
         h.aiController.controller.Reset();
 
         h.behaviour.musicPlayer.gameObject.SetActive(false);
-        // timeCycle is used without a check, so spawning racers requires a DayTimeCycle on
-        // sunTransform.
-        h.behaviour.FrontLight(timeCycle.currentState == DayTimeCycle.DayState.NIGHT);
+        // Without a DayTimeCycle on sunTransform the lights stay off.
+        h.behaviour.FrontLight(timeCycle && timeCycle.currentState == DayTimeCycle.DayState.NIGHT);
     }
 
     private void FixedUpdate()

@@ -242,7 +242,7 @@ public class TimeTrialControllerMultiplayer : PhotonMatchmakerBehaviour
 		h.aiController.Reset();
 		h.aiController.controller.Reset();
 		h.behaviour.musicPlayer.gameObject.SetActive (false);
-		h.behaviour.FrontLight(timeCycle.currentState == DayTimeCycle.DayState.NIGHT);
+		h.behaviour.FrontLight(timeCycle && timeCycle.currentState == DayTimeCycle.DayState.NIGHT);
 	}
 
 	private void FixedUpdate()

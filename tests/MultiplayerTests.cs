@@ -152,7 +152,8 @@ public class MultiplayerTests : WorldTest
     [Fact]
     public void ALostConnectionInTheCountdownEndsTheRaceAndTakesTheRoomsCars()
     {
-        var race = Point<RaceControllerMultiplayer>(r => { r.countDownSeconds = 2; r.info.free = true; });
+        // A free race, and no day cycle.
+        var race = Point<RaceControllerMultiplayer>(r => { r.countDownSeconds = 2; r.info.free = true; r.sunTransform = null; });
         EnterAndJoin(race, true);
         var bobCar = PhotonServer.InstantiateRemote(bob, "Cars/Police", Spawn(1).position, Spawn(1).rotation);
         LoseConnectionInTheCountdown(race.mainEvents.onRaceStart);
@@ -165,7 +166,8 @@ public class MultiplayerTests : WorldTest
     {
         var trial = Point<TimeTrialControllerMultiplayer>(t =>
         {
-            t.opponentsCount = 0; t.countDownSeconds = 1; t.raceTime = 2; t.info.free = true;
+            // A free race, and no day cycle.
+            t.opponentsCount = 0; t.countDownSeconds = 1; t.raceTime = 2; t.info.free = true; t.sunTransform = null;
             t.coinsSpawnPoints = Obj("Spots").transform; t.coinsContainer = Obj("Coins").transform; t.staticCoin = Obj("Static coin");
         });
         EnterAndJoin(trial, false);

@@ -164,4 +164,15 @@ public class RaceControllerTests : WorldTest
         Assert.Equal(DayTimeCycle.DayState.NIGHT, scene.sun.currentState);
         Assert.All(lights, l => Assert.True(l.activeSelf));
     }
+
+    [Fact]
+    public void WithoutADayCycleTheRaceStartsWithTheLightsOff()
+    {
+        scene = new RaceScene(1000, "Taxi", "Police");
+        race = scene.AddRace<RaceController>("Race point", r => { r.opponentsCount = 2; r.sunTransform = null; });
+        FrameLoop.Step();
+        PressStart();
+        Assert.Equal(3, Object.FindObjectsOfType<CarBehaviour>().Length);
+        Assert.All(Object.FindObjectsOfType<CarBehaviour>(), c => Assert.False(c.frontLights.activeSelf));
+    }
 }
