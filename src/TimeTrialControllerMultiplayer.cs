@@ -496,7 +496,8 @@ public class TimeTrialControllerMultiplayer : PhotonMatchmakerBehaviour
 			customEvents.onRaceExit.Invoke ();
 			multiplayerEvents.onRaceExit.Invoke ();
 
-			if (sunTransform && customSunPosition) {
+			// Left at the nickname step, the race never saved the world's sun.
+			if (sunTransform && customSunPosition && state != GameState.ENTERED) {
 				sunTransform.rotation = Quaternion.Euler (worldSunPosition);
 			}
 			if (timeCycle) {

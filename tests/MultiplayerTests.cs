@@ -120,7 +120,7 @@ public class MultiplayerTests : WorldTest
     [Fact]
     public void ExitingRightAfterTheNicknameLeavesNoRoomForTheRetry()
     {
-        var race = Point<RaceControllerMultiplayer>(r => { });
+        var race = Point<RaceControllerMultiplayer>(r => r.customSunPosition = true);
         for (int attempt = 0; attempt < 2; attempt++)
         {
             race.OnCarEnter();
@@ -128,12 +128,26 @@ public class MultiplayerTests : WorldTest
             Click(scene.ui.enterNicknameButton);
             if (attempt == 0) race.ExitRace(false);
             FrameLoop.Run(1f);
+            // The world's sun turns on from where it was.
+            if (attempt == 0) Assert.InRange(scene.sun.transform.eulerAngles.x, 50f, 51f);
         }
         Assert.Equal(1, PhotonNetwork.room.playerCount);
         Assert.Equal(1000, scene.money.Money);
         // The retry's room fills and counts down.
         PhotonServer.JoinRemotePlayer("Bob");
         Assert.True(FrameLoop.RunUntil(() => CountingDown, 5f));
+    }
+
+    [Fact]
+    public void ExitingATimeTrialAtTheNicknameKeepsTheWorldsSun()
+    {
+        var trial = Point<TimeTrialControllerMultiplayer>(t => t.customSunPosition = true);
+        trial.OnCarEnter();
+        Click(scene.info.startButton.GetComponent<Button>());
+        Click(scene.ui.enterNicknameButton);
+        trial.ExitRace(false);
+        FrameLoop.Run(1f);
+        Assert.InRange(scene.sun.transform.eulerAngles.x, 50f, 51f);
     }
 
     /// <summary>The connection is lost in the countdown: the race ends in free roam and does not start later.</summary>
