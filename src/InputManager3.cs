@@ -100,7 +100,7 @@ public class InputManager3 : MonoBehaviour {
         switch (controlType) {
             case 0: // accelerometer
                 lowPassValue = Mathf.Lerp(lowPassValue, Input.acceleration.x, LowPassFilterFactor);
-                Steer = Input.acceleration.x;
+                Steer = lowPassValue;
                 break;
             case 1: // arrows
                 // ArrowLerper gives -1, 0 or +1, and holding both buttons cancels to 0. SmoothDamp

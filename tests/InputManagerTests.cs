@@ -46,7 +46,8 @@ public class InputManagerTests : WorldTest
         input.ControlType = 0;
         Input.acceleration = new Vector3(0.3f, 0f, 0f);
         FrameLoop.Step();
-        Assert.Equal(0.3f, input.Steer);
+        // The low-pass filter moves a sixth of the way from 0 per 1/60 s.
+        Assert.Equal(0.05f, input.Steer, 3);
 
         var wheel = input.GetComponent<SteeringWheel>();
         Assert.False(wheel.enabled);
