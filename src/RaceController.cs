@@ -234,13 +234,13 @@ public class RaceController : PhotonMatchmakerBehaviour
             holder.startButton.SetActive(false);
             holder.lockedObject.SetActive(true);
 
-            StartCoroutine(UpdateLockTimer());
+            StartCoroutine("UpdateLockTimer");
         }
     }
 
     public void OnCarExit()
     {
-        StopCoroutine(UpdateLockTimer());
+        StopCoroutine("UpdateLockTimer");
     }
 
     IEnumerator UpdateLockTimer()

@@ -240,13 +240,13 @@ public class RaceControllerMultiplayer : PhotonMatchmakerBehaviour
         {
             holder.startButton.SetActive(false);
             holder.lockedObject.SetActive(true);
-            StartCoroutine(UpdateLockTimer());
+            StartCoroutine("UpdateLockTimer");
         }
     }
 
     public void OnCarExit()
     {
-        StopCoroutine(UpdateLockTimer());
+        StopCoroutine("UpdateLockTimer");
     }
 
     private IEnumerator UpdateLockTimer()
@@ -430,7 +430,7 @@ public class RaceControllerMultiplayer : PhotonMatchmakerBehaviour
                 multiplayerEvents.onRaceEntered.Invoke();
 
                 raceUI.nicknameField.text = PlayerInfo.Nickname;
-                StopCoroutine(UpdateLockTimer());
+                StopCoroutine("UpdateLockTimer");
                 break;
             case GameState.PREPARE:
                 if (sunTransform && customSunPosition)

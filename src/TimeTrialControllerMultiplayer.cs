@@ -207,12 +207,12 @@ public class TimeTrialControllerMultiplayer : PhotonMatchmakerBehaviour
 		} else {
 			holder.startButton.SetActive (false);
 			holder.lockedObject.SetActive (true);
-			StartCoroutine (UpdateLockTimer ());
+			StartCoroutine ("UpdateLockTimer");
 		}
 	}
 	public void OnCarExit()
 	{
-		StopCoroutine (UpdateLockTimer ());
+		StopCoroutine ("UpdateLockTimer");
 	}
 	private IEnumerator UpdateLockTimer()
 	{
@@ -432,7 +432,7 @@ public class TimeTrialControllerMultiplayer : PhotonMatchmakerBehaviour
 			break;
 		case GameState.COUNTDOWN:
 
-			StopCoroutine (UpdateLockTimer ());
+			StopCoroutine ("UpdateLockTimer");
 
 			countDown = countDownSeconds;
 			StartCoroutine (UpdateCountDown ());

@@ -139,7 +139,18 @@ namespace UnityEngine
         /// <summary>Runs the coroutine to its first yield at once.</summary>
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            var r = new Routine { enumerator = routine };
+            return Run(routine, null);
+        }
+
+        /// <summary>Starts this script's coroutine method of that name.</summary>
+        public Coroutine StartCoroutine(string methodName)
+        {
+            return Run((IEnumerator)Messages.Call(Messages.Find(GetType(), methodName, 0), this, new object[0]), methodName);
+        }
+
+        Coroutine Run(IEnumerator routine, string methodName)
+        {
+            var r = new Routine { enumerator = routine, method = methodName };
             routines.Add(r);
             Advance(r);
             return new Coroutine();
@@ -149,6 +160,12 @@ namespace UnityEngine
         public void StopCoroutine(IEnumerator routine)
         {
             routines.RemoveAll(r => r.enumerator == routine);
+        }
+
+        /// <summary>Stops every coroutine that was started by this method name.</summary>
+        public void StopCoroutine(string methodName)
+        {
+            routines.RemoveAll(r => r.method == methodName);
         }
 
         public void Invoke(string methodName, float time)
