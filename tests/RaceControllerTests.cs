@@ -172,7 +172,8 @@ public class RaceControllerTests : WorldTest
         race = scene.AddRace<RaceController>("Race point", r => { r.opponentsCount = 2; r.sunTransform = null; });
         FrameLoop.Step();
         PressStart();
-        Assert.Equal(3, Object.FindObjectsOfType<CarBehaviour>().Length);
-        Assert.All(Object.FindObjectsOfType<CarBehaviour>(), c => Assert.False(c.frontLights.activeSelf));
+        var lights = Object.FindObjectsOfType<CarBehaviour>().Select(c => c.frontLights).ToArray();
+        Assert.Equal(3, lights.Length);
+        Assert.All(lights, l => Assert.False(l.activeSelf));
     }
 }
