@@ -144,7 +144,7 @@ public class RaceController : PhotonMatchmakerBehaviour
     /// <summary>
     /// Keyed by distance for leaderboard sorting, so equal distances need nudging to stay unique.
     /// </summary>
-    Dictionary<float, PlayerHolder> distantions = new Dictionary<float, PlayerHolder>();
+    Dictionary<float, PlayerHolder> racersByDistance = new Dictionary<float, PlayerHolder>();
 
     LeaderboardPlayerHolder[] leaderboardPlayers = new LeaderboardPlayerHolder[0];
     PlayerHolder[] players = new PlayerHolder[0];
@@ -711,7 +711,7 @@ public class RaceController : PhotonMatchmakerBehaviour
         while (!IsRacerFinished(playerRacer.aiController))
         {
             dist.Clear();
-            distantions.Clear();
+            racersByDistance.Clear();
 
             for (int i = 0; i < players.Length; i++)
             {
@@ -719,11 +719,11 @@ public class RaceController : PhotonMatchmakerBehaviour
 
                 // Ties are moved slightly back by an amount that depends on the slot, keeping
                 // dictionary keys unique; a nudged value that still collides would make Add throw.
-                if(distantions.ContainsKey(value))
+                if(racersByDistance.ContainsKey(value))
                     value -= Time.deltaTime * (i + 1);
 
                 dist.Add(value);
-                distantions.Add(value, players[i]);
+                racersByDistance.Add(value, players[i]);
             }
 
             dist.Sort();
@@ -731,7 +731,7 @@ public class RaceController : PhotonMatchmakerBehaviour
             for (int i = 0; i < dist.Count; i++)
             {
                 // dist is ascending, so reading from the end gives the leader first.
-                index = System.Array.IndexOf(players, distantions[dist[players.Length - i - 1]]);
+                index = System.Array.IndexOf(players, racersByDistance[dist[players.Length - i - 1]]);
 
                 LeaderboardPlayerHolder lph = leaderboardPlayers[i];
 

@@ -150,7 +150,7 @@ public class RaceControllerMultiplayer : PhotonMatchmakerBehaviour
     public Color oppponentsTextColor = Color.white;
     public Color playerTextColor = Color.green;
 
-    private Dictionary<float, PlayerHolder> distantions = new Dictionary<float, PlayerHolder>();
+    private Dictionary<float, PlayerHolder> racersByDistance = new Dictionary<float, PlayerHolder>();
     private LeaderboardPlayerHolder[] leaderboardPlayers = new LeaderboardPlayerHolder[0];
 
     private List<PlayerHolder> players = new List<PlayerHolder>();
@@ -826,19 +826,19 @@ public class RaceControllerMultiplayer : PhotonMatchmakerBehaviour
         while (!IsRacerFinished(playerRacer.aiController))
         {
             dist.Clear();
-            distantions.Clear();
+            racersByDistance.Clear();
             for (int i = 0; i < players.Count; i++)
             {
-                float distantion = (players[i].aiController.totalDistancePassed);
-                if (distantions.ContainsKey(distantion))
+                float distance = players[i].aiController.totalDistancePassed;
+                if (racersByDistance.ContainsKey(distance))
                 {
                     // Dictionary keys must be unique, so a distance already taken is nudged down
                     // by deltaTime * (i + 1). The later racer in the list then ranks just behind
                     // the earlier one.
-                    distantion -= Time.deltaTime * (i + 1);
+                    distance -= Time.deltaTime * (i + 1);
                 }
-                dist.Add(distantion);
-                distantions.Add(distantion, players[i]);
+                dist.Add(distance);
+                racersByDistance.Add(distance, players[i]);
             }
 
             dist.Sort();
@@ -847,15 +847,15 @@ public class RaceControllerMultiplayer : PhotonMatchmakerBehaviour
             {
                 // dist is sorted ascending, so reading it from the end puts the largest distance,
                 // the leader, in row 0.
-                PlayerHolder tempPLayer = distantions[dist[players.Count - i - 1]];
-                bool isLocalPlayer = tempPLayer.player.Player != null && tempPLayer.player.Player.isLocal;
+                PlayerHolder racer = racersByDistance[dist[players.Count - i - 1]];
+                bool isLocalPlayer = racer.player.Player != null && racer.player.Player.isLocal;
                 var lph = leaderboardPlayers[i];
 
-                lph.avatar.sprite = tempPLayer.avatar;
+                lph.avatar.sprite = racer.avatar;
                 lph.positionText.text = (i + 1).ToString();
-                lph.nameText.text = tempPLayer.name;
+                lph.nameText.text = racer.name;
                 // The disconnected icon is never shown on the local player's row.
-                lph.disconnectedImage.gameObject.SetActive(!tempPLayer.connected && !isLocalPlayer);
+                lph.disconnectedImage.gameObject.SetActive(!racer.connected && !isLocalPlayer);
 
                 lph.positionText.color = isLocalPlayer ? playerTextColor : oppponentsTextColor;
                 lph.nameText.color = isLocalPlayer ? playerTextColor : oppponentsTextColor;

@@ -132,7 +132,7 @@ public class TimeTrialControllerMultiplayer : PhotonMatchmakerBehaviour
 	/// Keyed by distance, so keys must stay unique within one pass. Ties are nudged in
 	/// UpdateLeaderboard.
 	/// </summary>
-	private Dictionary<float, PlayerHolder> distantions = new Dictionary<float, PlayerHolder>();
+	private Dictionary<float, PlayerHolder> racersByDistance = new Dictionary<float, PlayerHolder>();
 	private LeaderboardPlayerHolder[] leaderboardPlayers = new LeaderboardPlayerHolder[0];
 
 	private List<PlayerHolder> players = new List<PlayerHolder>();
@@ -749,18 +749,18 @@ public class TimeTrialControllerMultiplayer : PhotonMatchmakerBehaviour
 		while (!IsRacerFinished(playerRacer.aiController)) {
 
 			dist.Clear ();
-			distantions.Clear ();
+			racersByDistance.Clear ();
 
 			for (int i = 0; i < players.Count; i++) 
 			{
-				float a = players[i].aiController.totalDistancePassed;
-				if (distantions.ContainsKey (a)) {
+				float distance = players[i].aiController.totalDistancePassed;
+				if (racersByDistance.ContainsKey (distance)) {
 					// Equal distances, for example everyone at 0 before the start, would clash as
 					// keys. Each one is shifted down by a different amount.
-					a -= Time.deltaTime*(i+1);
+					distance -= Time.deltaTime*(i+1);
 				}
-				dist.Add (a);
-				distantions.Add (a, players[i]);
+				dist.Add (distance);
+				racersByDistance.Add (distance, players[i]);
 			}
 
 			dist.Sort ();
@@ -768,15 +768,15 @@ public class TimeTrialControllerMultiplayer : PhotonMatchmakerBehaviour
 			for (int i = 0; i < dist.Count; i++) {
 				
 				// dist is ascending, so reading it from the end lists the leader first.
-				PlayerHolder tempPLayer = distantions [dist [players.Count - i - 1]];
+				PlayerHolder racer = racersByDistance [dist [players.Count - i - 1]];
 
-				bool isLocalPlayer = tempPLayer.player.Player != null && tempPLayer.player.Player.isLocal;
+				bool isLocalPlayer = racer.player.Player != null && racer.player.Player.isLocal;
 
 				LeaderboardPlayerHolder lph = leaderboardPlayers [i];
-				lph.avatar.sprite = tempPLayer.avatar;
+				lph.avatar.sprite = racer.avatar;
 				lph.positionText.text = (i + 1).ToString ();
-				lph.nameText.text = tempPLayer.name;		
-				lph.disconnectedImage.gameObject.SetActive (!tempPLayer.connected && !isLocalPlayer);
+				lph.nameText.text = racer.name;		
+				lph.disconnectedImage.gameObject.SetActive (!racer.connected && !isLocalPlayer);
 				lph.positionText.color = isLocalPlayer ? playerTextColor : oppponentsTextColor;
 				lph.nameText.color = isLocalPlayer ? playerTextColor : oppponentsTextColor;
 				// The gap is measured from the local player. It is positive for racers behind and
