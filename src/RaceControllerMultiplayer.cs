@@ -314,19 +314,19 @@ public class RaceControllerMultiplayer : PhotonMatchmakerBehaviour
 
         if (state == GameState.STARTED || state == GameState.FINISHED)
         {
-            foreach (var i in players)
+            foreach (var racer in players)
             {
-                if (i != null && i.aiController)
+                if (racer != null && racer.aiController)
                 {
                     // A finished racer's controller is disabled and held at full brake so the car
                     // stops past the line. This keeps running through FINISHED for the remaining
                     // cars.
-                    if (IsRacerFinished(i.aiController) && i.aiController.enabled)
+                    if (IsRacerFinished(racer.aiController) && racer.aiController.enabled)
                     {
-                        i.aiController.enabled = false;
-                        i.aiController.controller.throttleInput = 0f;
-                        i.aiController.controller.steerInput = 0f;
-                        i.aiController.controller.brakeInput = 1f;
+                        racer.aiController.enabled = false;
+                        racer.aiController.controller.throttleInput = 0f;
+                        racer.aiController.controller.steerInput = 0f;
+                        racer.aiController.controller.brakeInput = 1f;
                     }
                 }
             }
@@ -474,19 +474,19 @@ public class RaceControllerMultiplayer : PhotonMatchmakerBehaviour
                 multiplayerEvents.onRoomReady.Invoke();
 
                 int currentCarId = gameController.GetPlayerCar().GetComponent<CarDataHolder>().ID;
-                var tempPoint = spawnPoints.GetChild(spawnPosition);
+                var spawnPoint = spawnPoints.GetChild(spawnPosition);
                 // A network instantiate makes the car appear on other clients and raise
                 // onPlayerInstantiated there. The car ID is used as an index into the car resource
                 // list.
-                var cr = PhotonNetwork.Instantiate("Cars/" + OG.OGResources.Cars.GetAll()[currentCarId].name, tempPoint.position, tempPoint.rotation, 0);
+                var car = PhotonNetwork.Instantiate("Cars/" + OG.OGResources.Cars.GetAll()[currentCarId].name, spawnPoint.position, spawnPoint.rotation, 0);
 
-                gameController.SetPlayerCar(cr, true);
+                gameController.SetPlayerCar(car, true);
 
                 playerCar = gameController.GetPlayerCar();
                 finishCamera.target = cameraController.target;
 
                 PlayerHolder player = new PlayerHolder();
-                InitializePlayer(ref player, cr, PhotonNetwork.player);
+                InitializePlayer(ref player, car, PhotonNetwork.player);
 
                 players.Add(player);
                 playerRacer = player;
@@ -526,9 +526,9 @@ public class RaceControllerMultiplayer : PhotonMatchmakerBehaviour
                     raceUI.countDownText.text = "GO";
                 }
 
-                foreach (var i in players)
+                foreach (var racer in players)
                 {
-                    i.aiController.enabled = true;
+                    racer.aiController.enabled = true;
                 }
 
                 mobileInput.enabled = true;
@@ -588,27 +588,27 @@ public class RaceControllerMultiplayer : PhotonMatchmakerBehaviour
                     timeCycle.onDayStateChanged -= TimeCycle_onDayStateChanged;
                 }
 
-                int crCarID = PlayerInfo.CurrentCarID;
-                Transform destCarPoint = null;
+                int carID = PlayerInfo.CurrentCarID;
+                Transform freeRoamCar = null;
                 for (int i = 0; i < gameController.interactiveCars.Length; i++)
                 {
-                    var carPoint = gameController.interactiveCars[i].GetComponent<CarDataHolder>();
-                    if (carPoint.ID == crCarID)
+                    var carData = gameController.interactiveCars[i].GetComponent<CarDataHolder>();
+                    if (carData.ID == carID)
                     {
-                        destCarPoint = gameController.interactiveCars[i].transform;
+                        freeRoamCar = gameController.interactiveCars[i].transform;
                         break;
                     }
                 }
 
-                if (destCarPoint && playerCar)
+                if (freeRoamCar && playerCar)
                 {
-                    destCarPoint.position = playerCar.position;
-                    destCarPoint.rotation = playerCar.rotation;
+                    freeRoamCar.position = playerCar.position;
+                    freeRoamCar.rotation = playerCar.rotation;
 
                     Destroy(playerCar.gameObject);
                 }
 
-                gameController.SetPlayerCar(destCarPoint.gameObject, false);
+                gameController.SetPlayerCar(freeRoamCar.gameObject, false);
 
                 players.Clear();
                 MultiplayerSpawnController.onPlayerInstantiated -= MultiplayerSpawnController_onPlayerInstantiated;
@@ -646,15 +646,15 @@ public class RaceControllerMultiplayer : PhotonMatchmakerBehaviour
         // already in the list is skipped.
         if (!info.sender.isLocal)
         {
-            bool cr = false;
-            foreach (var i in players)
+            bool alreadyRegistered = false;
+            foreach (var racer in players)
             {
-                if (i.player != null && i.player.Player.ID == info.sender.ID)
+                if (racer.player != null && racer.player.Player.ID == info.sender.ID)
                 {
-                    cr = true;
+                    alreadyRegistered = true;
                 }
             }
-            if (!cr)
+            if (!alreadyRegistered)
             {
                 PlayerHolder player = new PlayerHolder();
                 InitializePlayer(ref player, gameObject, info.sender);
@@ -880,11 +880,11 @@ public class RaceControllerMultiplayer : PhotonMatchmakerBehaviour
 
     private void TimeCycle_onDayStateChanged(DayTimeCycle.DayState state)
     {
-        foreach (var i in players)
+        foreach (var racer in players)
         {
-            if (i.behaviour)
+            if (racer.behaviour)
             {
-                i.behaviour.FrontLight(state == DayTimeCycle.DayState.NIGHT);
+                racer.behaviour.FrontLight(state == DayTimeCycle.DayState.NIGHT);
             }
         }
     }

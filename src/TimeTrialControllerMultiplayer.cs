@@ -508,21 +508,21 @@ public class TimeTrialControllerMultiplayer : PhotonMatchmakerBehaviour
 			}
 
 			int carID = PlayerInfo.CurrentCarID;
-			Transform playerCarPrefab = null;
+			Transform freeRoamCar = null;
 			for (int i = 0; i < gameController.interactiveCars.Length; i++) {
 				CarDataHolder cdh = gameController.interactiveCars [i].GetComponent<CarDataHolder> ();
 				if (cdh.ID == carID) {
-					playerCarPrefab = gameController.interactiveCars [i].transform;
+					freeRoamCar = gameController.interactiveCars [i].transform;
 					break;
 				}
 			}
 			// Puts the local free-roam car at the race car's pose and destroys the networked car.
-			if (playerCarPrefab && playerCar) {
-				playerCarPrefab.position = playerCar.position;
-				playerCarPrefab.rotation = playerCar.rotation;
+			if (freeRoamCar && playerCar) {
+				freeRoamCar.position = playerCar.position;
+				freeRoamCar.rotation = playerCar.rotation;
 				Destroy (playerCar.gameObject);
 			}
-			gameController.SetPlayerCar (playerCarPrefab.gameObject, false);
+			gameController.SetPlayerCar (freeRoamCar.gameObject, false);
 
 			players.Clear ();
 			MultiplayerSpawnController.onPlayerInstantiated -= MultiplayerSpawnController_onPlayerInstantiated;
