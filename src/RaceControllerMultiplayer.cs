@@ -385,16 +385,14 @@ public class RaceControllerMultiplayer : PhotonMatchmakerBehaviour
             case MatchmakerEventType.PLAYER_DISCONNECTED:
                 if (arg is PhotonPlayer)
                 {
-                    var tempPlayer = (object)arg as PhotonPlayer;
+                    var leftPlayer = arg as PhotonPlayer;
                     for (int i = 0; i < players.Count; i++)
                     {
                         // Disconnected players stay in the list so the leaderboard keeps their row
                         // and can show the disconnected icon.
-                        if (players[i].player.Player.ID == tempPlayer.ID)
+                        if (players[i].player.Player.ID == leftPlayer.ID)
                         {
-                            var tempCar = players[i];
-                            tempCar.connected = false;
-                            players[i] = tempCar;
+                            players[i].connected = false;
                         }
                     }
                 }

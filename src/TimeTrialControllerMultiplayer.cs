@@ -304,14 +304,12 @@ public class TimeTrialControllerMultiplayer : PhotonMatchmakerBehaviour
 			break;
 		case MatchmakerEventType.PLAYER_DISCONNECTED:
 			if (arg is PhotonPlayer) {
-				PhotonPlayer plr = arg as PhotonPlayer;
+				PhotonPlayer leftPlayer = arg as PhotonPlayer;
 				for (int i = 0; i < players.Count; i++) {
 					// Marks the racer as disconnected but keeps it, so its leaderboard row stays
 					// and shows the disconnected image.
-					if (players [i].player.Player.ID == plr.ID) {
-						PlayerHolder ph = players [i];
-						ph.connected = false;
-						players [i] = ph;
+					if (players [i].player.Player.ID == leftPlayer.ID) {
+						players [i].connected = false;
 					}
 				}
 			}
@@ -745,7 +743,6 @@ public class TimeTrialControllerMultiplayer : PhotonMatchmakerBehaviour
 	private IEnumerator UpdateLeaderboard()
 	{
 		List<float> dist = new List<float> ();
-		int pos = 0;
 		while (!IsRacerFinished(playerRacer.aiController)) {
 
 			dist.Clear ();
