@@ -22,11 +22,11 @@ public class CarTuningController : MonoBehaviour
         }
         if (saveInPrefs)
         {
-            PlayerPrefs.SetString(TUNING_PREF + GetComponent<CarDataHolder>().ID, SerrializeTuningState());
+            PlayerPrefs.SetString(TUNING_PREF + GetComponent<CarDataHolder>().ID, SerializeTuningState());
         }
     }
 
-    public string SerrializeTuningState()
+    public string SerializeTuningState()
     {
         return string.Join(",", tuningState);
     }

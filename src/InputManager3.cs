@@ -103,9 +103,9 @@ public class InputManager3 : MonoBehaviour {
                 Steer = lowPassValue;
                 break;
             case 1: // arrows
-                // ArrowLerper gives -1, 0 or +1, and holding both buttons cancels to 0. SmoothDamp
+                // ArrowInput gives -1, 0 or +1, and holding both buttons cancels to 0. SmoothDamp
                 // eases Steer toward that over about steeringSmoothTime.
-                Steer = Mathf.SmoothDamp(Steer, ArrowLerper(), ref steerVelocity, steeringSmoothTime);
+                Steer = Mathf.SmoothDamp(Steer, ArrowInput(), ref steerVelocity, steeringSmoothTime);
                 break;
             case 2: // steering wheel
                 Steer = steeringWheel.GetInput();
@@ -115,7 +115,7 @@ public class InputManager3 : MonoBehaviour {
         }
     }
 
-    private float ArrowLerper() {
+    private float ArrowInput() {
         float val = 0f;
         if (LeftSteerBtn) {
             val += -1f;

@@ -143,11 +143,11 @@ public class Leaderboard : MonoBehaviour {
                 posHolder.Position = pos;
 
                 if (userPosHolder && posHolder != userPosHolder && Math.Abs(userPosHolder.Position - pos) == 1) {
-                    float absGap = userController.totalDistancePassed - carController.totalDistancePassed;
+                    float distanceGap = userController.totalDistancePassed - carController.totalDistancePassed;
                     // The gap is distance divided by speed, taken from the neighbor one place
                     // away. Being 20 units ahead of a car at speed 10 gives +2. Being behind
                     // divides by the user's own speed.
-                    gapTime = absGap >= 0 ? absGap / carController.controller.speed : absGap / userController.controller.speed;
+                    gapTime = distanceGap >= 0 ? distanceGap / carController.controller.speed : distanceGap / userController.controller.speed;
                 }
             }
             pos--;

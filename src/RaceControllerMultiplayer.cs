@@ -697,7 +697,7 @@ public class RaceControllerMultiplayer : PhotonMatchmakerBehaviour
         var playerHolder = PhotonPlayerHolder.With(PhotonNetwork.player);
         playerHolder.Nickname = PlayerInfo.Nickname;
         playerHolder.Car = PlayerInfo.CurrentCarID;
-        playerHolder.TuningState = gameController.GetPlayerCar().GetComponent<CarTuningController>().SerrializeTuningState();
+        playerHolder.TuningState = gameController.GetPlayerCar().GetComponent<CarTuningController>().SerializeTuningState();
         playerHolder.Save();
 
         Analytics.AnalyticsEventTracker.Track(Analytics.FlurryEvent.MULTIPLAYER_RACE_ENTER, new KeyValuePair<string, string>("name", info.raceName));

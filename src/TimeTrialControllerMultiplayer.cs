@@ -597,13 +597,13 @@ public class TimeTrialControllerMultiplayer : PhotonMatchmakerBehaviour
 		multiplayerEvents.onNicknameEntered.Invoke ();
 
 		PlayerInfo.Nickname = raceUI.nicknameField.text;
-		PhotonPlayerHolder plr = PhotonPlayerHolder.With (PhotonNetwork.player);
-		plr.Nickname = PlayerInfo.Nickname;
-		plr.Car = PlayerInfo.CurrentCarID;
+		PhotonPlayerHolder playerHolder = PhotonPlayerHolder.With (PhotonNetwork.player);
+		playerHolder.Nickname = PlayerInfo.Nickname;
+		playerHolder.Car = PlayerInfo.CurrentCarID;
 		// The tuning state goes into the player properties, so other clients can rebuild this
 		// car's look.
-		plr.TuningState = gameController.GetPlayerCar ().GetComponent<CarTuningController> ().SerrializeTuningState();
-		plr.Save ();
+		playerHolder.TuningState = gameController.GetPlayerCar ().GetComponent<CarTuningController> ().SerializeTuningState();
+		playerHolder.Save ();
 		Connect (Build.MultiplayerVersion);
 
 		Analytics.AnalyticsEventTracker.Track (Analytics.FlurryEvent.MULTIPLAYER_RACE_ENTER,
