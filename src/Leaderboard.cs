@@ -125,7 +125,7 @@ public class Leaderboard : MonoBehaviour {
             }
             // Cars with zero distance get no rank this pass and keep their previous Position.
             // Ranks count only cars that have moved.
-            if (Mathf.Abs(carController.totalDistancePassed) == 0) {
+            if (carController.totalDistancePassed == 0) {
                 continue;
             }
             carDistances.Add(carController.totalDistancePassed, carController);

@@ -14,7 +14,7 @@ public class Level : MonoBehaviour {
             // other value keeps it locked.
             int complete = PlayerPrefs.GetInt(openingLevelName + "Complete", 0);
 
-            isLocked = complete == 1 ? false : true;
+            isLocked = complete != 1;
         }
 
         // Only direct children named exactly "Lock" are toggled.

@@ -451,7 +451,7 @@ public class RaceController : PhotonMatchmakerBehaviour
 
     void OnGameStateChanged(GameState newState)
     {
-        Debug.Log(base.gameObject.name + " : Race state changed : " + newState);
+        Debug.Log(gameObject.name + " : Race state changed : " + newState);
 
         switch (newState)
         {
@@ -699,7 +699,7 @@ public class RaceController : PhotonMatchmakerBehaviour
     {
         yield return new WaitForSeconds(resetSeconds);
 
-        Debug.Log(base.gameObject.name + " : " + base.name + " : Reset");
+        Debug.Log(gameObject.name + " : " + name + " : Reset");
         Reset();
     }
 
